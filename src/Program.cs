@@ -224,9 +224,9 @@ namespace AtxBridge
             EncryptionEnabled = true;
             KeyProvider = new ApplicationKeyProvider();
 
-            // The bitness check runs before the service locator and metadata keys are set up, so a
-            // 64-bit process fails before any ATX assembly is touched.
-            if (IntPtr.Size != 4)
+            // The bitness check runs before the service locator and metadata keys are set up. Only
+            // an ATX built for x86 needs a 32-bit process.
+            if (IntPtr.Size != 4 && typeof(FormsetDataFactory).Assembly.GetName().ProcessorArchitecture == ProcessorArchitecture.X86)
                 throw new InvalidOperationException(
                     "AtxBridge must run as a 32-bit process (ATX assemblies are x86 only).");
 
