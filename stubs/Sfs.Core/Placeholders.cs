@@ -7,7 +7,6 @@ namespace Sfs.Runtime.Structure.Forms.ActiveMasters { internal static class NsHo
 namespace Sfs.Runtime.Structure.Forms.Collections { internal static class NsHolder { } }
 namespace Sfs.Runtime.Storage { internal static class NsHolder { } }
 namespace Sfs.Core.Colors { internal static class NsHolder { } }
-namespace Sfs.Runtime.Presentation.Configuration { internal static class NsHolder { } }
 namespace Sfs.StorageServices.Core { internal static class NsHolder { } }
 namespace Sfs.StorageServices { internal static class NsHolder { } }
 namespace Sfs.Runtime { internal static class NsHolder { } }

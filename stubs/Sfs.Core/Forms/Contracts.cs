@@ -142,3 +142,26 @@ namespace Sfs.Runtime.Structure.Forms.Active
         IFormset Formset { get; }
     }
 }
+
+namespace Sfs.Runtime.UniformIds
+{
+    /// <summary>The id of a form cell by its name; its canonical string is the name.</summary>
+    public sealed class NamedUniformId : IUniformId
+    {
+        public NamedUniformId(string name) { Name = name; }
+        public string Name { get; }
+        public string ToCanonicalString() { return Name; }
+        public override bool Equals(object obj) { var o = obj as NamedUniformId; return o != null && string.Equals(o.Name, Name, System.StringComparison.OrdinalIgnoreCase); }
+        public override int GetHashCode() { return System.StringComparer.OrdinalIgnoreCase.GetHashCode(Name ?? ""); }
+        public override string ToString() { return Name; }
+    }
+}
+
+namespace Sfs.Runtime.Structure.Forms
+{
+    /// <summary>A form whose master declares Check Return rules: the master's "rules" objects.</summary>
+    public interface IHasCheckRules
+    {
+        IEnumerable<Newtonsoft.Json.Linq.JObject> CheckRules { get; }
+    }
+}

@@ -126,3 +126,12 @@ namespace Sfs.Runtime.Presentation.Rendering.Standard
         public void Dispose() { }
     }
 }
+
+namespace Sfs.Runtime.Presentation.Configuration
+{
+    public static class FormPresentationLoader
+    {
+        /// <summary>The presentation of every sheet of a master JSON.</summary>
+        public static IFormPresentation Load(Newtonsoft.Json.Linq.JObject master) { throw new NotImplementedException(); }
+    }
+}

@@ -99,6 +99,10 @@ namespace Sfs.ServerHost.Client.Data
         public Sfs.Core.Data.Accessor.IDataSerializer DefaultSerializer { get; set; }
         public Sfs.Core.Data.Accessor.FileBasedDataAccessorCache Cache { get; set; }
         public void RegisterSerializer(Sfs.Core.Data.Accessor.IDataSerializer serializer) { throw new NotImplementedException(); }
+        /// <summary>The bytes at a path under BaseUri (e.g. "Assets/2022/Sfs.mft"); null when the server answers 404.
+        /// Kept in Cache and fetched again only when the server's ETag changed.</summary>
+        public byte[] Get(string path) { throw new NotImplementedException(); }
+        public void Put(string path, byte[] data) { throw new NotImplementedException(); }
     }
 }
 
@@ -112,11 +116,23 @@ namespace Sfs.Runtime.Structure.Manifests
 
     public sealed class LocalManifestChangeMonitor { }
 
+    /// <summary>One master the manifest lists.</summary>
+    public sealed class ManifestMaster
+    {
+        public string Name { get; set; }
+        public int? Version { get; set; }
+        public bool IsDefault { get; set; }
+    }
+
     public sealed class ManifestServer : IDisposable
     {
         public ManifestServer(string taxYear, string fileName, WebDataAccessor accessor, LocalManifestChangeMonitor monitor, object options) { throw new NotImplementedException(); }
         public object FormMasterMetadataRepository() { throw new NotImplementedException(); }
         public string FormMasterMetadataLocalVersion() { throw new NotImplementedException(); }
+        /// <summary>The manifest's masters; empty when the manifest could not be loaded.</summary>
+        public IReadOnlyList<ManifestMaster> Masters { get { throw new NotImplementedException(); } }
+        /// <summary>The manifest's environment variables (ENV("name") in formulas).</summary>
+        public IReadOnlyDictionary<string, string> Variables { get { throw new NotImplementedException(); } }
         public void Dispose() { }
     }
 }
@@ -165,14 +181,19 @@ namespace Sfs.Runtime.Structure.Forms.Data
 {
     public interface IFormsetData : IMetadataItemProvider { }
 
+    /// <summary>A formset's stored data: its forms with their entered values, and its metadata.</summary>
     public sealed class FormsetData : IFormsetData
     {
         public IMetadata MetadataValues { get { throw new NotImplementedException(); } }
+        /// <summary>"MASTER:instance" of every form.</summary>
+        public IEnumerable<string> FormKeys { get { throw new NotImplementedException(); } }
     }
 
     public static class FormsetDataExtensions
     {
+        /// <summary>The data as UTF-8 JSON.</summary>
         public static void WriteToStream(IFormsetData data, Stream stream, bool leaveOpen) { throw new NotImplementedException(); }
+        public static FormsetData ReadFromStream(Stream stream) { throw new NotImplementedException(); }
     }
 
     public sealed class PersistableFormsetData
