@@ -22,8 +22,8 @@ namespace AtxBridge.Tests
 
         private static string FindRoot()
         {
-            string dir = Path.GetDirectoryName(typeof(Repo).Assembly.Location);
-            while (!File.Exists(Path.Combine(dir, "src", "AtxBridge.csproj"))) dir = Path.GetDirectoryName(dir);
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "src", "AtxBridge.csproj"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
             return dir;
         }
 
@@ -91,27 +91,24 @@ namespace AtxBridge.Tests
         public JToken Json { get { return JToken.Parse(Out); } }
     }
 
-    /// <summary>Runs AtxBridge as the program does: Program.Main with the command's arguments.</summary>
+    /// <summary>Runs AtxBridge as the program does: the exe under Mono with the command's arguments.
+    /// (In-process capture cannot work: Main sets Console.OutputEncoding, which makes Mono reopen stdout.)</summary>
     public static class Cli
     {
         public static CliResult Run(params string[] args)
         {
-            var stdout = new StringWriter();
-            var stderr = new StringWriter();
-            TextWriter oldOut = Console.Out, oldErr = Console.Error;
-            Console.SetOut(stdout);
-            Console.SetError(stderr);
-            try
+            var psi = new ProcessStartInfo("mono", string.Join(" ", new[] { Repo.BridgeExe }.Concat(args).Select(Quote)))
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var p = Process.Start(psi))
             {
-                int code = Program.Main(args);
-                return new CliResult { Code = code, Out = stdout.ToString(), Err = stderr.ToString() };
-            }
-            finally
-            {
-                Console.SetOut(oldOut);
-                Console.SetError(oldErr);
+                var err = p.StandardError.ReadToEndAsync();
+                string stdout = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return new CliResult { Code = p.ExitCode, Out = stdout, Err = err.Result };
             }
         }
+
+        private static string Quote(string arg) { return "\"" + arg.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""; }
 
         /// <summary>A command against the server, with --atx and --endpoints.</summary>
         public static CliResult On(AtxServer server, params string[] args)

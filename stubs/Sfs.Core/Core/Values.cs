@@ -116,12 +116,12 @@ namespace Sfs.Core.Values
         public bool Equals(Variant other)
         {
             if (ReferenceEquals(other, null)) return false;
-            if (IsNumeric && other.IsNumeric) return AsDecimal == other.AsDecimal;
+            if (IsNumeric && other.IsNumeric) return IsDecimal && other.IsDecimal ? AsDecimal == other.AsDecimal : AsDouble == other.AsDouble;
             return Type == other.Type && Equals(_value, other._value);
         }
 
         public override bool Equals(object obj) { return Equals(obj as Variant); }
-        public override int GetHashCode() { return IsNumeric ? AsDecimal.GetHashCode() : (int)Type ^ (_value == null ? 0 : _value.GetHashCode()); }
+        public override int GetHashCode() { return IsNumeric ? AsDouble.GetHashCode() : (int)Type ^ (_value == null ? 0 : _value.GetHashCode()); }
         public override string ToString() { return AsString; }
     }
 }
