@@ -92,6 +92,40 @@ namespace Sfs.Runtime.DepObjects
         }
     }
 
+    /// <summary>A cell of an array row, as the sheet shows it below the array's own cell.</summary>
+    internal sealed class ArrayElementCell : ICell
+    {
+        private readonly CellArray _array;
+        private readonly RuntimeSheet _sheet;
+        private readonly int _row, _column;
+
+        internal ArrayElementCell(CellArray array, RuntimeSheet sheet, int row, int column)
+        {
+            _array = array; _sheet = sheet; _row = row; _column = column;
+        }
+
+        private ICellData Item { get { return _array.GetItem(new MatrixPos(_row, _column)); } }
+
+        public RuntimeValue Value
+        {
+            get { return RuntimeValue.Create(Item.Value); }
+            set { Item.Value = value == null ? Variant.Empty : value.AsVariant; }
+        }
+
+        public RuntimeValue EnteredValue { get { return Item.EnteredValue; } }
+        public bool IsOverridden() { return Item.IsOverridden(); }
+        public void ClearOverride() { Item.ClearOverride(); }
+        public IUniformId UniformId { get { return new NamedUniformId(_sheet.Name + "!" + new MatrixPos(Row, Col)); } }
+        public bool HasFormula { get { return _array.Definition.Formulas[_column - 1] != null; } }
+        public string Formula { get { return _array.Definition.FormulaTexts[_column - 1]; } }
+        public string UnparseFormula() { return Formula; }
+        /// <summary>The column's name.</summary>
+        public string GetCellName() { return _array.Columns[_column - 1]; }
+        public ISheet Sheet { get { return _sheet; } }
+        public int Row { get { return _array.Definition.At.Row + _row; } }
+        public int Col { get { return _array.Definition.At.Column + _column - 1; } }
+    }
+
     internal sealed class ArrayRow
     {
         public ArrayRow(string id, ArrayCellData[] cells) { Id = id; Cells = cells; }

@@ -205,6 +205,7 @@ namespace Sfs.Runtime
         public IEnumerable<string> GetDetailArrayNames() { return _arrays.Select(a => a.Name).ToList(); }
         public void SetModified() { Owner.Changed(); }
         public object ResolveId(IUniformId id) { return id == null ? null : Resolve(id.ToCanonicalString()); }
+        internal IEnumerable<CellArray> ArraysOn(RuntimeSheet sheet) { return _arrays.Where(a => FindSheet(a.Definition.Sheet) == sheet); }
 
         internal RuntimeCell FindCell(string name)
         {
@@ -216,13 +217,13 @@ namespace Sfs.Runtime
         internal RuntimeSheet FindSheet(string name) { return _sheets.FirstOrDefault(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase)); }
 
         /// <summary>A cell name, or "Sheet!B4" (also 'Sheet name'!B4).</summary>
-        internal RuntimeCell Resolve(string reference)
+        internal ICell Resolve(string reference)
         {
             var cell = FindCell(reference);
             int bang = reference == null ? -1 : reference.LastIndexOf('!');
             if (cell != null || bang <= 0) return cell;
             var sheet = FindSheet(reference.Substring(0, bang).Trim('\''));
-            try { return sheet == null ? null : sheet.CellAt(MatrixPos.Parse(reference.Substring(bang + 1))); }
+            try { return sheet == null ? null : sheet.Find(MatrixPos.Parse(reference.Substring(bang + 1))); }
             catch (FormatException) { return null; }
         }
 
@@ -254,7 +255,7 @@ namespace Sfs.Runtime
         {
             foreach (var kv in data.Cells)
             {
-                var cell = Resolve(kv.Key);
+                var cell = Resolve(kv.Key) as RuntimeCell;
                 if (cell != null && cell.Array == null) cell.Entered = kv.Value;
             }
             foreach (var kv in data.Arrays)
@@ -274,9 +275,19 @@ namespace Sfs.Runtime
 
         public string Name { get; }
         public IForm Form { get { return _form; } }
-        public IEnumerable<ICell> Cells { get { return _cells.Values.OrderBy(c => c.Row).ThenBy(c => c.Col).ToList(); } }
-        public ICell Cell(int row, int column) { return CellAt(new MatrixPos(row, column)); }
-        public ICell Cell(string address) { return CellAt(MatrixPos.Parse(address)); }
+        public IEnumerable<ICell> Cells { get { return _cells.Values.Concat(Elements()).OrderBy(c => c.Row).ThenBy(c => c.Col).ToList(); } }
+        public ICell Cell(int row, int column) { return Find(new MatrixPos(row, column)); }
+        public ICell Cell(string address) { return Find(MatrixPos.Parse(address)); }
+
+        /// <summary>A form cell, or a cell of a row of an array placed on this sheet.</summary>
+        internal ICell Find(MatrixPos pos) { return (ICell)CellAt(pos) ?? Elements().FirstOrDefault(c => c.Row == pos.Row && c.Col == pos.Column); }
+
+        // The rows of an array sit below its own cell, one sheet row per array row.
+        private IEnumerable<ICell> Elements()
+        {
+            return _form.ArraysOn(this).SelectMany(a => Enumerable.Range(1, a.NumRows).SelectMany(r =>
+                Enumerable.Range(1, a.NumColumns).Select(c => (ICell)new ArrayElementCell(a, this, r, c))));
+        }
 
         public object ResolveId(IUniformId id)
         {

@@ -118,6 +118,7 @@ namespace Sfs.Runtime.Structure.Forms.Designing
         public int MinRows { get; private set; }
         /// <summary>The column formula of each column (null where none).</summary>
         public FormulaNode[] Formulas { get; private set; }
+        public string[] FormulaTexts { get; private set; }
         public bool[] TextColumns { get; private set; }
         public string Driver { get; private set; }
 
@@ -135,6 +136,7 @@ namespace Sfs.Runtime.Structure.Forms.Designing
                 ConstantRows = json["rows"] == null ? null : json["rows"].Select(r => r.Select(ValueJson.FromToken).ToArray()).ToList(),
                 MinRows = (int?)json["minRows"] ?? 0,
                 Formulas = columns.Select(c => formulas[c] == null ? null : FormulaNode.Parse((string)formulas[c])).ToArray(),
+                FormulaTexts = columns.Select(c => (string)formulas[c]).ToArray(),
                 TextColumns = columns.Select(c => text.Contains(c, StringComparer.OrdinalIgnoreCase)).ToArray(),
                 Driver = (string)json["driver"],
             };
