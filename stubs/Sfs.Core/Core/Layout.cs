@@ -14,7 +14,6 @@ namespace Sfs.Core.Layout
         public double Inches { get { return FullPrecision / (double)PerInch; } }
 
         public static Dimension Zero { get { return new Dimension(0, true); } }
-        public static Dimension Invalid { get { return new Dimension(0, false); } }
         public static Dimension FromFullPrecision(int value) { return new Dimension(value, true); }
         public static Dimension FromInches(double inches) { return new Dimension((int)System.Math.Round(inches * PerInch), true); }
         public static Dimension FromPoints(double points) { return FromInches(points / 72.0); }
