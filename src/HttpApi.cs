@@ -394,7 +394,7 @@ namespace AtxBridge
             // A client that hangs up mid-write must not stop the response from being closed or the
             // unsafe check below from running.
             try { ctx.Response.OutputStream.Write(buf, 0, buf.Length); } catch { }
-            ctx.Response.Close();
+            try { ctx.Response.Close(); } catch { }
 
             // This check runs after the response has been written and closed, so the 503 refusal
             // that triggered it reaches the client first.

@@ -144,7 +144,8 @@ namespace AtxBridge
                 return v;                                           // already canonical: no change
             // EIN layout is 2-7, e.g. "123456789" becomes "12-3456789". Otherwise SSN layout 3-2-4
             // gives "123-45-6789".
-            bool ein = cellName.IndexOf("Payer", StringComparison.OrdinalIgnoreCase) >= 0 ||
+            // "Payer" inside "Taxpayer" names the taxpayer, not a payer.
+            bool ein = Regex.IsMatch(cellName, "(?<!Tax)Payer", RegexOptions.IgnoreCase) ||
                        cellName.IndexOf("Employer", StringComparison.OrdinalIgnoreCase) >= 0 ||
                        cellName.IndexOf("EIN", StringComparison.OrdinalIgnoreCase) >= 0 ||
                        cellName.IndexOf("Business", StringComparison.OrdinalIgnoreCase) >= 0;

@@ -82,6 +82,9 @@ namespace AtxBridge
                     // Advance the expandable sections to the requested record so a record-based
                     // sheet renders that record. record = 0 leaves the form at defaults.
                     JArray sections = record > 0 ? SelectSectionRecord(sp, cursorProvider, record, warns) : null;
+                    // The moved sections show the requested record's cells, so those are redacted
+                    // as well before the second Refresh lays them out.
+                    if (redact && sections != null) redacted += RedactPrivateCells(sp, calc, warns);
                     // The sections are moved after the first Refresh, so a second Refresh is
                     // needed to lay out the new record's values.
                     if (sections != null) layout.Refresh();

@@ -50,10 +50,12 @@ namespace AtxBridge
             // on every machine, never as a locale-digit spelling like "٥٩٥٨٫٦" that JSON clients parse as text.
             try
             {
-                // Only the UI culture is pinned. CurrentCulture is left alone, so formatting that
-                // uses it can still follow the machine's locale.
+                // Both the culture and the UI culture are pinned, so formatting never follows
+                // the machine's locale.
                 var wire = System.Globalization.CultureInfo.GetCultureInfo("en-US");
+                System.Globalization.CultureInfo.DefaultThreadCurrentCulture = wire;
                 System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = wire;
+                System.Threading.Thread.CurrentThread.CurrentCulture = wire;
                 System.Threading.Thread.CurrentThread.CurrentUICulture = wire;
             }
             catch { }
@@ -260,8 +262,8 @@ namespace AtxBridge
                         if (args2[2] != "*")
                         {
                             JObject lj = builder.DescribeLayout(args2[1], args2[2], layoutId, withImages, record);
-                            // The redacted view is added as a separate "redacted" property of the
-                            // layout object; it does not replace the layout.
+                            // RedactLayout masks the layout in place; "redacted" holds how many
+                            // values it masked.
                             if (redact) lj["redacted"] = ImportChecks.RedactLayout(lj);
                             if (outFile != null)
                             {
@@ -279,7 +281,12 @@ namespace AtxBridge
                             if (redact) lj["redacted"] = ImportChecks.RedactLayout(lj);
                             allOut.Add(lj);
                         }
-                        Print(allOut);
+                        if (outFile != null)
+                        {
+                            File.WriteAllText(outFile, allOut.ToString(Formatting.None), new System.Text.UTF8Encoding(false));
+                            Print(new { ok = true, @out = Path.GetFullPath(outFile) });
+                        }
+                        else Print(allOut);
                         return 0;
                     }
                     case "render":

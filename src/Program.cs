@@ -220,15 +220,15 @@ namespace AtxBridge
 
             Year = year;
             AtxDir = atxDir;
+
+            // The bitness check reads ATX.exe's header and runs before any ATX type is used. Only
+            // an ATX built for x86 needs a 32-bit process.
+            if (IntPtr.Size != 4 && AssemblyName.GetAssemblyName(Path.Combine(atxDir, "ATX.exe")).ProcessorArchitecture == ProcessorArchitecture.X86)
+                throw new InvalidOperationException(
+                    "AtxBridge must run as a 32-bit process (ATX assemblies are x86 only).");
             FormsetDataFactory = new FormsetDataFactory();
             EncryptionEnabled = true;
             KeyProvider = new ApplicationKeyProvider();
-
-            // The bitness check runs before the service locator and metadata keys are set up. Only
-            // an ATX built for x86 needs a 32-bit process.
-            if (IntPtr.Size != 4 && typeof(FormsetDataFactory).Assembly.GetName().ProcessorArchitecture == ProcessorArchitecture.X86)
-                throw new InvalidOperationException(
-                    "AtxBridge must run as a 32-bit process (ATX assemblies are x86 only).");
 
             // Install only sets the provider when none is set, so an existing provider is kept.
             NoServicesLocator.Install();
@@ -529,6 +529,7 @@ namespace AtxBridge
                 error = resp != null
                     ? "data endpoint answered " + (int)resp.StatusCode + " for the return's data"
                     : "data endpoint: " + wex.Message;
+                if (resp != null) resp.Close();
                 return null;
             }
             catch (Exception ex)

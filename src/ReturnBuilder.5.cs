@@ -253,10 +253,10 @@ namespace AtxBridge
                     // An unset / empty / sticky-empty entered value is not an ENTERED value either.
                     if (tc.EnteredValue.IsUnset || tc.EnteredValue.IsEmpty || tc.EnteredValue.IsStickyEmpty) continue;
                     // Origin may throw; 0 then falls through to the override check at the end. 1
-                    // is a plain UI entry and counts as not entered here.
+                    // is a plain UI entry and counts as entered.
                     ulong org = 0;
                     try { org = tc.Value.Origin; } catch {}
-                    if (org == 1UL) continue; // plain UI entry
+                    if (org == 1UL) { yield return true; continue; } // plain UI entry
                     if (org == 2UL || org == 4UL) // calculated / default-calculated
                     {
                         var name = arr.ColumnNames.ElementAtOrDefault(c - 1) ?? "";

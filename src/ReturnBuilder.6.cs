@@ -102,6 +102,13 @@ namespace AtxBridge
                 // under it.
                 foreach (var k in extraKeys)
                     metaProvider.MetadataValues.Delete(k);
+                // A key that UpdateFormVersionsInUse removed is written back, and left out of the
+                // metadata checked for save.
+                foreach (var k in before.Keys.Where(k => !data.AsMetadata().Any(mv => mv.Key.Equals(k))).ToList())
+                {
+                    metaProvider.MetadataValues[k] = before[k];
+                    collected.Delete(k);
+                }
 
                 // The formset's metadata must be back in its original state before going on.
                 string restoreProblem = RestoreProblem(data, before);
@@ -500,8 +507,11 @@ namespace AtxBridge
             // form's defaults and formulas.
             var view = _host.CreateFormset((FormsetFactoryCreateFlags)15);
             var added = view.AddForm(FormMasterId.Create(_host.TaxYear, masterToAdd), null);
-            if (added == null) throw new InvalidOperationException(
-                "Form master '" + masterToAdd + "' could not be loaded.");
+            if (added == null)
+            {
+                try { view.Close(); } catch { }
+                throw new InvalidOperationException("Form master '" + masterToAdd + "' could not be loaded.");
+            }
             try { view.Update(false); }
             catch { }
             return view;

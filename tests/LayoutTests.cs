@@ -64,7 +64,9 @@ namespace AtxBridge.Tests
             Assert.DoesNotContain("\n", compact);
             Assert.DoesNotContain("412-58-3391", compact);
             Assert.Contains("***-**-3391", compact);
-            string redactedW2 = Cli.On(_server, "layout", "W2WKST", "*", id, "--redact").Out;
+            string allFile = Path.Combine(Repo.TempDir(), "all.json");
+            Cli.On(_server, "layout", "W2WKST", "*", id, "--redact", "--out=" + allFile);
+            string redactedW2 = File.ReadAllText(allFile);
             Assert.DoesNotContain("271234567", redactedW2);
             Assert.DoesNotContain("364455667", redactedW2);
         }

@@ -104,6 +104,7 @@ namespace AtxBridge.Tests
             Assert.False(string.IsNullOrEmpty((string)st["etag"]));
             Assert.False(string.IsNullOrEmpty((string)st["lastModified"]));
             Assert.False(string.IsNullOrEmpty((string)st["payloadEtag"]));
+            Assert.Equal("123-45-6789", ImportChecks.FormatId("TaxpayerSSN", "123456789"));
         }
 
         [Fact]
