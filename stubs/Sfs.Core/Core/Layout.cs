@@ -45,13 +45,12 @@ namespace Sfs.Core.Layout
     /// <summary>Maps model inches onto device pixels.</summary>
     public sealed class ViewportMapping
     {
-        private ViewportMapping(RectDimension model, double dpiX, double dpiY) { Model = model; DpiX = dpiX; DpiY = dpiY; }
+        private ViewportMapping(RectDimension model) { Model = model; }
 
         public RectDimension Model { get; }
-        public double DpiX { get; }
-        public double DpiY { get; }
 
-        public static ViewportMapping Create(RectDimension model, double dpiX, double dpiY) { return new ViewportMapping(model, dpiX, dpiY); }
+        /// <summary>The PDF target draws in points, so the device's pixels per inch are not kept.</summary>
+        public static ViewportMapping Create(RectDimension model, double dpiX, double dpiY) { return new ViewportMapping(model); }
     }
 
     /// <summary>A layout drawn through a viewport mapping.</summary>
