@@ -26,9 +26,6 @@ using Sfs.Runtime.Storage;
 
 namespace AtxBridge
 {
-    /// <summary>
-    /// Рендерит ответ CalcServer (line JSON) из исходового документа + массив вычисленных значений + запись результата.
-    /// </summary>
     public sealed partial class ReturnBuilder
     {
         public ReturnBuilder(AtxHost host) { _host = host; }
@@ -41,23 +38,23 @@ namespace AtxBridge
             foreach (var span in sp.RowFormats.Spans) for (int r = span.Start; r < span.Start + span.Length; r++) rowH[r] = span.Value;
             var colW = new Dictionary<int, ColFormat>();
             foreach (var span in sp.ColFormats.Spans) for (int c = span.Start; c < span.Start + span.Length; c++) colW[c] = span.Value;
-            int h = 0, wl = 0;
+            int h = 0, w = 0;
             // Rows with no format entry, or a null one, use the default height. Hidden rows add
             // nothing, so the extent is the visible size in full-precision units over the
             // inclusive sheet limit.
             for (int r = sp.SheetLimit.Row1; r <= sp.SheetLimit.Row2; r++) { RowFormat f; if (!rowH.TryGetValue(r, out f) || f == null) f = RowFormat.Default; if (!f.Hidden) h += f.Height.FullPrecision; }
-            for (int c = sp.SheetLimit.Column1; c <= sp.SheetLimit.Column2; c++) { ColFormat f; if (!colW.TryGetValue(c, out f) || f == null) f = ColFormat.Default; if (!f.Hidden) wl += f.Width.FullPrecision; }
-            width = Dimension.FromFullPrecision(wl); height = Dimension.FromFullPrecision(h);
+            for (int c = sp.SheetLimit.Column1; c <= sp.SheetLimit.Column2; c++) { ColFormat f; if (!colW.TryGetValue(c, out f) || f == null) f = ColFormat.Default; if (!f.Hidden) w += f.Width.FullPrecision; }
+            width = Dimension.FromFullPrecision(w); height = Dimension.FromFullPrecision(h);
         }
 
         public List<string> LayoutSheets(string masterName)
         {
             var loaded = new List<string>();
-            int ver; var baseN = SplitInstance(masterName, out ver);
+            int instance; var baseName = SplitInstance(masterName, out instance);
             // Falls back to the base name when no master name can be resolved; a master that
             // cannot be loaded at all is an error, but a master without a presentation yields an
             // empty sheet list.
-            var mname = ResolveMasterName(baseN, loaded) ?? baseN;
+            var mname = ResolveMasterName(baseName, loaded) ?? baseName;
             var sm = GetStoredMaster(mname, null);
             if (sm == null) throw new InvalidOperationException("form master '" + mname + "' not found");
             var fp = sm.LoadFormPresentation();
@@ -65,7 +62,7 @@ namespace AtxBridge
             return fp.Sheets.Items.OrderBy(s => s.Index).Select(s => s.Name).ToList();
         }
 
-        /// <summary>Stored-мастер по имени: сначала по id (активный; прежний порядок), затем — весь по очереди все ids с именем, с максимальной version первым (без version — последним): на разных version наборы ячеек/имён на одном master-number расходятся, выбор наугад может открыть не ту версию мастера. Наконец — из formset приложения по имени формы.</summary>
+        /// <summary>The stored master by name: first by the exact id (the active one), then every id of that name in turn, highest version first and no version last, since the versions of one master hold different cells and names and a random pick could open the wrong one. Last, through a formset holding the form of that name.</summary>
         IStoredFormMaster GetStoredMaster(string name, FormMasterId exact)
         {
             var repo = _host.MasterRepository;
@@ -207,7 +204,7 @@ namespace AtxBridge
             return jo;
         }
 
-        // содержимое массива-REFLECT ссылочной ячейки: {source, shown, count, values, display, private?} — чтобы отдавалась ведомость, а не имя диапазона; значения — сырые (маска по id в private), display — по формату ячейки.
+        // The rows of the REFLECT array behind a reference cell: {source, shown, count, values, display, private?}, so the list itself is given rather than the range's name; values are raw (private marks ids to mask), display follows the cell's format.
         static JObject ReflectRecords(ICell cell, Sfs.Runtime.Calculation.Formatting.ValueFormat valueFormat)
         {
             if (cell == null || !cell.HasFormula) return null;
@@ -264,7 +261,7 @@ namespace AtxBridge
         static JArray Runs(IFormatSpans<TextFormat> spans)
         {
             var arr = new JArray(); if (spans == null) return arr;
-            // не фильтруем дефолтные куски: индексы рана должны совпадать с позициями в тексте (на это опирается inherit-семантика при записи)
+            // Default runs are kept: run indexes must match positions in the text, which the inherit rule on write relies on.
             foreach (var s in spans.Spans) { if (s == null || s.Value == null) continue; var f = Font(s.Value); f.AddFirst(new JProperty("length", s.Length)); f.AddFirst(new JProperty("start", s.Start)); arr.Add(f); }
             return arr;
         }
