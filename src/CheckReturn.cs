@@ -14,14 +14,14 @@ namespace AtxBridge
 
         public static string Describe(System.Exception ex)
         {
-            var sb = new System.Collections.Generic.List<string>();
+            var parts = new System.Collections.Generic.List<string>();
             var ae = ex as System.AggregateException;
             // Only the first five flattened inner exceptions are described, each reduced to its
             // base exception with at most eight frames.
             var inners = ae != null ? (IEnumerable<System.Exception>)ae.Flatten().InnerExceptions : new[] { ex };
-            foreach (var e0 in inners.Take(5))
+            foreach (var inner in inners.Take(5))
             {
-                var e = e0.GetBaseException();
+                var e = inner.GetBaseException();
                 var frames = new System.Collections.Generic.List<string>();
                 try
                 {
@@ -33,10 +33,10 @@ namespace AtxBridge
                     }
                 }
                 catch { }
-                sb.Add(e.GetType().Name + ": " + e.Message + (frames.Count > 0 ? " (at " + string.Join(" < ", frames) + ")" : ""));
+                parts.Add(e.GetType().Name + ": " + e.Message + (frames.Count > 0 ? " (at " + string.Join(" < ", frames) + ")" : ""));
             }
             // Ids in the combined text are masked before it leaves the bridge.
-            return ImportChecks.MaskIds((ae != null ? "AggregateException: " : "") + string.Join(" | ", sb));
+            return ImportChecks.MaskIds((ae != null ? "AggregateException: " : "") + string.Join(" | ", parts));
         }
 
         // A failure is retryable when every root exception is a
@@ -108,9 +108,9 @@ namespace AtxBridge
                 }
                 var r = new CheckReturnItem
                 {
-                    Level = ((object)item.Level).ToString(),
+                    Level = item.Level.ToString(),
                     Message = ImportChecks.MaskIds(item.Message),
-                    Filing = ((object)item.FilingType).ToString(),
+                    Filing = item.FilingType.ToString(),
                     Provider = item.OriginatingProviderName,
                 };
                 var linked = item as Sfs.Taxes.Diagnostics.LinkedDiagnosticItem;

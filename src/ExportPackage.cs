@@ -29,9 +29,9 @@ namespace AtxBridge
                 formsetBytes = ms.ToArray();
             }
             // Encrypt both entries with the host's key.
-            var op = new Sfs.Core.Storage.CipherOperation(host.KeyProvider, true);
-            metaBytes = op.Execute(metaBytes);
-            formsetBytes = op.Execute(formsetBytes);
+            var cipher = new Sfs.Core.Storage.CipherOperation(host.KeyProvider, true);
+            metaBytes = cipher.Execute(metaBytes);
+            formsetBytes = cipher.Execute(formsetBytes);
             // An existing file is deleted because ZipArchiveMode.Create cannot open a file that
             // already exists.
             if (System.IO.File.Exists(outFile)) System.IO.File.Delete(outFile);

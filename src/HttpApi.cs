@@ -274,7 +274,7 @@ namespace AtxBridge
                             var layout = _builder.DescribeLayout(form, sheet, string.IsNullOrWhiteSpace(returnId) ? null : returnId, images, RecordParam(ctx));
                             // Redaction over this layout, in the same response.
                             if (ctx.Request.QueryString["redact"] == "1")
-                                layout["redacted"] = (JToken)ImportChecks.RedactLayout(layout);
+                                layout["redacted"] = ImportChecks.RedactLayout(layout);
                             body = layout;
                         }
                         else if (method == "GET" && path.StartsWith("/forms/") && path.EndsWith("/sheets"))
@@ -335,10 +335,10 @@ namespace AtxBridge
                             var spec = JsonConvert.DeserializeObject<ImportSpec>(ReadBody(ctx));
                             var outPath = ctx.Request.QueryString["out"];
                             var res = new ImportResult();
-                            // Build runs before the completeness check, so ret exists and must
+                            // Build runs before the completeness check, so formset exists and must
                             // always be closed by the finally below, whether or not the file is
                             // written.
-                            var ret = _builder.Build(spec, res);
+                            var formset = _builder.Build(spec, res);
                             try
                             {
                                 // Refused BEFORE the file is written: an incomplete return must not
@@ -352,11 +352,11 @@ namespace AtxBridge
                                     // With no out parameter, the file goes to the temp directory
                                     // and is named after the return plus the year's export
                                     // extension.
-                                    res.OutputFile = ExportPackage.Write(_host, ret, outPath ?? Path.Combine(Path.GetTempPath(), res.Name + _host.Year.ExportExtension));
+                                    res.OutputFile = ExportPackage.Write(_host, formset, outPath ?? Path.Combine(Path.GetTempPath(), res.Name + _host.Year.ExportExtension));
                                     res.Ok = true;
                                 }
                             }
-                            finally { try { ret.Close(); } catch { } }
+                            finally { try { formset.Close(); } catch { } }
                             body = res;
                         }
                         else

@@ -253,15 +253,15 @@ namespace AtxBridge
                         // Flags are stripped before the positional count is checked, so "layout
                         // _1040 --images" still counts as two arguments and lists sheets. Flags
                         // can appear anywhere on the line.
-                        string[] args2 = a.Where(x => x != "--images" && x != "--redact" && !x.StartsWith("--record=") && !x.StartsWith("--out=")).ToArray();
-                        Require(args2, 2, "layout <master> [sheet|*] [returnId] [--images] [--redact]");
+                        string[] operands = a.Where(x => x != "--images" && x != "--redact" && !x.StartsWith("--record=") && !x.StartsWith("--out=")).ToArray();
+                        Require(operands, 2, "layout <master> [sheet|*] [returnId] [--images] [--redact]");
                         // With only a master given, the sheet names are listed instead of a
                         // layout.
-                        if (args2.Length == 2) { Print(builder.LayoutSheets(args2[1])); return 0; }
-                        string layoutId = args2.Length > 3 ? args2[3] : null;
-                        if (args2[2] != "*")
+                        if (operands.Length == 2) { Print(builder.LayoutSheets(operands[1])); return 0; }
+                        string layoutId = operands.Length > 3 ? operands[3] : null;
+                        if (operands[2] != "*")
                         {
-                            JObject lj = builder.DescribeLayout(args2[1], args2[2], layoutId, withImages, record);
+                            JObject lj = builder.DescribeLayout(operands[1], operands[2], layoutId, withImages, record);
                             // RedactLayout masks the layout in place; "redacted" holds how many
                             // values it masked.
                             if (redact) lj["redacted"] = ImportChecks.RedactLayout(lj);
@@ -275,9 +275,9 @@ namespace AtxBridge
                         }
                         // Whole form: one object per sheet.
                         var allOut = new JArray();
-                        foreach (string sheetName in builder.LayoutSheets(args2[1]))
+                        foreach (string sheetName in builder.LayoutSheets(operands[1]))
                         {
-                            JObject lj = builder.DescribeLayout(args2[1], sheetName, layoutId, withImages, record);
+                            JObject lj = builder.DescribeLayout(operands[1], sheetName, layoutId, withImages, record);
                             if (redact) lj["redacted"] = ImportChecks.RedactLayout(lj);
                             allOut.Add(lj);
                         }
@@ -293,18 +293,18 @@ namespace AtxBridge
                     {
                         // --blank draws the form without the return's values.
                         bool blank = a.Any(x => x == "--blank");
-                        bool redactR = a.Any(x => x == "--redact");
-                        int recordR = RecordArg(a);
-                        string[] args2 = a.Where(x => x != "--blank" && x != "--redact" && !x.StartsWith("--record=")).ToArray();
-                        Require(args2, 4, "render <master> <sheet> <out.pdf> [returnId] [--blank] [--redact] [--record=n]");
+                        bool redact = a.Any(x => x == "--redact");
+                        int record = RecordArg(a);
+                        string[] operands = a.Where(x => x != "--blank" && x != "--redact" && !x.StartsWith("--record=")).ToArray();
+                        Require(operands, 4, "render <master> <sheet> <out.pdf> [returnId] [--blank] [--redact] [--record=n]");
                         JObject renderLayout;
                         // !blank selects values from the return. When no returnId is given,
-                        // args2[4] is absent and null is passed. renderLayout comes back through
+                        // operands[4] is absent and null is passed. renderLayout comes back through
                         // the out parameter so the printed result can include the layout used for
                         // the drawing.
-                        byte[] pdf = builder.RenderSheetPdf(args2[1], args2[2], args2.Length > 4 ? args2[4] : null, !blank, recordR, redactR, out renderLayout);
-                        File.WriteAllBytes(args2[3], pdf);
-                        Print(new { ok = true, pdf = Path.GetFullPath(args2[3]), bytes = pdf.Length, layout = renderLayout });
+                        byte[] pdf = builder.RenderSheetPdf(operands[1], operands[2], operands.Length > 4 ? operands[4] : null, !blank, record, redact, out renderLayout);
+                        File.WriteAllBytes(operands[3], pdf);
+                        Print(new { ok = true, pdf = Path.GetFullPath(operands[3]), bytes = pdf.Length, layout = renderLayout });
                         return 0;
                     }
                     case "check-return":
@@ -404,7 +404,7 @@ namespace AtxBridge
                 atxVersion = AtxVersion(host.AtxDir),
                 // The ATX forms standard's loaded build, from the Sfs.mft manifest.
                 standardsBuild = host.ManifestError ?? "ok: Sfs.mft v" + host.ManifestServer.FormMasterMetadataLocalVersion(),
-                bridgeVersion = "1.4.2",
+                bridgeVersion = Features.ConnectorVersion,
                 features = Features.All,
                 diagnostics = host.LastDataRequestError // null = the last data request loaded cleanly
             };

@@ -174,8 +174,8 @@ namespace AtxBridge
                 diagnostics.Add(new RelationshipDiagnostic("truncated",
                     "only 1040_E1 instance 1 is read; " + (forms.Count - 1) + " more instance(s) not reported"));
 
-            IForm one = forms[0];
-            NativeArray list = NativeArray.Read(fs, one, "arrDBProp", diagnostics);
+            IForm form = forms[0];
+            NativeArray list = NativeArray.Read(fs, form, "arrDBProp", diagnostics);
             if (list == null)
             {
                 diagnostics.Add(new RelationshipDiagnostic("read_error", "1040_E1 arrDBProp could not be read: properties unknown"));
@@ -183,7 +183,7 @@ namespace AtxBridge
             }
             // A null combined array is allowed: properties are still reported, just without the
             // fallback fill.
-            NativeArray combined = NativeArray.Read(fs, one, "arrDBPropCombined", diagnostics);
+            NativeArray combined = NativeArray.Read(fs, form, "arrDBPropCombined", diagnostics);
 
             // Rows are 1-based and stop at RowsRead, so at most MaxRows rows are read.
             for (int r = 1; r <= list.RowsRead; r++)
@@ -240,8 +240,8 @@ namespace AtxBridge
                 diagnostics.Add(new RelationshipDiagnostic("truncated",
                     "only 4562DB instance 1 is read; " + (forms.Count - 1) + " more instance(s) not reported"));
 
-            IForm one = forms[0];
-            NativeArray noTreat = NativeArray.Read(fs, one, "AssetInfoNoTreat", diagnostics);
+            IForm form = forms[0];
+            NativeArray noTreat = NativeArray.Read(fs, form, "AssetInfoNoTreat", diagnostics);
             if (noTreat == null)
             {
                 diagnostics.Add(new RelationshipDiagnostic("no_projection", "4562DB AssetInfoNoTreat could not be read: assets unknown, not none"));
@@ -250,8 +250,8 @@ namespace AtxBridge
 
             // Missing treatment or calculation arrays leave their fields null on each asset, but
             // the assets are still reported.
-            NativeArray withTreat = NativeArray.Read(fs, one, "AssetInfoWithTreat", diagnostics);
-            NativeArray calc = NativeArray.Read(fs, one, "WithTreatCalcsOutputFed", diagnostics);
+            NativeArray withTreat = NativeArray.Read(fs, form, "AssetInfoWithTreat", diagnostics);
+            NativeArray calc = NativeArray.Read(fs, form, "WithTreatCalcsOutputFed", diagnostics);
             if (withTreat == null)
                 diagnostics.Add(new RelationshipDiagnostic("read_error", "4562DB AssetInfoWithTreat could not be read: costs unknown"));
             if (calc == null)
@@ -259,7 +259,7 @@ namespace AtxBridge
 
             // Activity IDs are gathered for the cross-check in Diagnose. A null array just leaves
             // the set empty, with no diagnostic of its own.
-            NativeArray activity = NativeArray.Read(fs, one, "arrActivityList4562", diagnostics);
+            NativeArray activity = NativeArray.Read(fs, form, "arrActivityList4562", diagnostics);
             if (activity != null)
                 for (int r = 1; r <= activity.RowsRead; r++)
                 {

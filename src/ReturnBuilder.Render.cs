@@ -14,9 +14,9 @@ namespace AtxBridge
             diag = null;
             var warns = new System.Collections.Generic.List<string>();
             int instance;
-            var op = SplitInstance(masterName, out instance);
+            var baseName = SplitInstance(masterName, out instance);
             // If the name cannot be resolved, the split name is used as it stands.
-            string masterFull = ResolveMasterName(op, warns) ?? op;
+            string masterFull = ResolveMasterName(baseName, warns) ?? baseName;
 
             IFormset formset = OpenReadOnly(returnId, masterFull);
             try
@@ -295,12 +295,12 @@ namespace AtxBridge
                     // Without geometry, the run stops at any missing or merged neighbour.
                     if (!byPos.TryGetValue(PosKey(rg.Row1, c), out nb) || nb == null || nb.IsMerged) break;
                     if (!IsCenterAcross(nb)) break;
-                    bool every = false; // Center Across Selection continues while cells print nothing
-                    try { var nt = nb.GetFormattedText(false); every = nt != null && !string.IsNullOrEmpty(nt.Text); }
+                    bool printsText = false; // Center Across Selection continues while cells print nothing
+                    try { var nt = nb.GetFormattedText(false); printsText = nt != null && !string.IsNullOrEmpty(nt.Text); }
                     catch { }
                     // A neighbour that prints text or is bound ends the run, because it owns its
                     // own space.
-                    if (every || nb.BoundCellId != null) break;
+                    if (printsText || nb.BoundCellId != null) break;
                     end = c;
                 }
             }
@@ -445,7 +445,7 @@ namespace AtxBridge
             return fmtEngine;
         }
 
-        // ---- Private data display rules (-r) --------------------------------------------------
+        // ---- Private data display rules (--redact) --------------------------------------------------
         // Values are changed on the working copy of the form at display time:
         //   - social security values                  -> masked silhouette
         //   - other private values                    -> blank

@@ -67,11 +67,11 @@ namespace AtxBridge
             int colBase = baseP.Column, rowBase = baseP.Row;
 
             var rowFmt = new Dictionary<int, RowFormat>();
-            foreach (var sp2 in sp.RowFormats.Spans)
-                for (int r = sp2.Start; r < sp2.Start + sp2.Length; r++) rowFmt[r] = sp2.Value;
+            foreach (var span in sp.RowFormats.Spans)
+                for (int r = span.Start; r < span.Start + span.Length; r++) rowFmt[r] = span.Value;
             var colFmt = new Dictionary<int, ColFormat>();
-            foreach (var sp2 in sp.ColFormats.Spans)
-                for (int c = sp2.Start; c < sp2.Start + sp2.Length; c++) colFmt[c] = sp2.Value;
+            foreach (var span in sp.ColFormats.Spans)
+                for (int c = span.Start; c < span.Start + span.Length; c++) colFmt[c] = span.Value;
 
             HashSet<int> visRows = null, visCols = null;
             Dictionary<long, double[]> textRects = null;
@@ -206,12 +206,12 @@ namespace AtxBridge
                                          ["bottom"] = BorderRuns(sp.BottomBorders, addr, bbox), ["right"] = BorderRuns(sp.RightBorders, addr, bbox) };
 
             // When the reported sheet extent is invalid or not positive, derive it from the grid instead.
-            var swv = sp.Width;
-            var shv = sp.Height;
+            var sheetWidth = sp.Width;
+            var sheetHeight = sp.Height;
             // A sheet size that is invalid or not above zero in either axis makes both axes come
             // from GridExtent, so width and height are never mixed from two sources.
-            if (!swv.Valid || swv.FullPrecision <= 0 || !shv.Valid || shv.FullPrecision <= 0)
-                GridExtent(sp, out swv, out shv);
+            if (!sheetWidth.Valid || sheetWidth.FullPrecision <= 0 || !sheetHeight.Valid || sheetHeight.FullPrecision <= 0)
+                GridExtent(sp, out sheetWidth, out sheetHeight);
             if (noBase64 > 0) notes.Add($"{noBase64} image(s) without base64 (pass images=1)");
             return new JObject {
                 ["schema"] = "atxbridge.layout/1", ["taxYear"] = _host.TaxYear, ["master"] = master, ["sheet"] = sp.Name,
@@ -219,7 +219,7 @@ namespace AtxBridge
                 ["returnId"] = string.IsNullOrWhiteSpace(returnId) ? null : returnId,
                 ["record"] = chosenRecord,
                 ["units"] = "in",
-                ["width"] = R(In(swv)), ["height"] = R(In(shv)),
+                ["width"] = R(In(sheetWidth)), ["height"] = R(In(sheetHeight)),
                 ["gridWidth"] = R(x), ["gridHeight"] = R(y),
                 ["sheetLimit"] = addr(limit),
                 ["visibility"] = visRows != null ? "evaluated" : "format",

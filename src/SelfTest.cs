@@ -369,7 +369,7 @@ namespace AtxBridge
 
             // Check Return retries only the parallel-provider race; any other exception keeps
             // the error path.
-            Check("Check Return retries ATX's parallel-provider race (#61)",
+            Check("Check Return retries ATX's parallel-provider race",
                 CheckReturn.IsTransient(new AggregateException(
                     new NullReferenceException(), new InvalidOperationException())));
             Check("Check Return does not retry other failures",
