@@ -69,7 +69,7 @@ namespace AtxBridge
                         HasFormula = cell != null && cell.HasFormula,
                         Formula = cell != null && cell.HasFormula ? SafeUnparse(cell) : null,
                         Sheet = cell != null && cell.Sheet != null ? cell.Sheet.Name : null,
-                        Value = cell != null ? ToDisplay(cell.Value) : (string)null,
+                        Value = cell != null ? ToDisplay(cell.Value) : null,
                     });
                 }
                 return cells;
@@ -207,21 +207,21 @@ namespace AtxBridge
                 throw new ArgumentException("spec.then is preview-only; import writes one spec");
             }
 
-            var result = new ImportResult { Mode = save ? "import" : "preview", ResultState = "not_written" };
+            var result = new ImportResult { Mode = save ? "import" : "preview", ResultState = ImportResult.NotWritten };
 
             // A spec carrying a different tax year must never write/change a return of another year.
             // spec.taxYear and spec.then.taxYear are checked against this server's year first.
             {
-                string tyError = ImportChecks.YearProblem(spec.TaxYear, _host.TaxYear)
+                string yearError = ImportChecks.YearProblem(spec.TaxYear, _host.TaxYear)
                     ?? (spec.Then != null ? ImportChecks.YearProblem(spec.Then.TaxYear ?? spec.TaxYear, _host.TaxYear) : null);
-                if (tyError != null)
+                if (yearError != null)
                 {
                     // Refusal is the text before the first ':' in the error, e.g. "wrong_year:
                     // ..." gives "wrong_year". A message without a colon would make IndexOf return
                     // -1 and Substring throw, so YearProblem messages must keep the "code: detail"
                     // form.
-                    result.Refusal = tyError.Substring(0, tyError.IndexOf(':'));
-                    result.Error = tyError;
+                    result.Refusal = yearError.Substring(0, yearError.IndexOf(':'));
+                    result.Error = yearError;
                     return result;
                 }
             }
@@ -288,13 +288,13 @@ namespace AtxBridge
                     {
                         throw new ArgumentException("spec.then.forms is empty");
                     }
-                    var thenResult = new ImportResult { Mode = "preview", ResultState = "not_written" };
+                    var thenResult = new ImportResult { Mode = "preview", ResultState = ImportResult.NotWritten };
                     // The chained stage writes into the same formset, so it builds on the first
                     // stage's values. Its problems are held in its own result and summed into the
                     // outer one.
                     WriteStage(formset, spec.Then, thenResult);
                     thenResult.Ok = true;
-                    thenResult.ResultState = "preview";
+                    thenResult.ResultState = ImportResult.Preview;
                     thenResult.ReturnId = formset.Id.Id.ToString();
                     thenResult.Forms = formset.Forms.Select(f => f.FormKey.ToString()).ToList();
                     result.Then = thenResult;
@@ -351,7 +351,7 @@ namespace AtxBridge
                 if (!save)
                 {
                     result.Ok = true;
-                    result.ResultState = "preview";
+                    result.ResultState = ImportResult.Preview;
                     return result;
                 }
                 // Complete is cleared whenever a write or the chained stage reports a problem. An
@@ -396,14 +396,14 @@ namespace AtxBridge
                         // the write happened.
                         result.Saved = true;   // saved, not yet read back
                     }
-                    catch (Exception save_exception)
+                    catch (Exception ex)
                     {
                         // The save may still have committed: the state is unknown, so the
                         // caller is pointed at a state probe before any retry.
-                        result.ResultState = "unknown";
+                        result.ResultState = ImportResult.Unknown;
                         result.Error = "Save failed, ATX state unknown - run `AtxBridge state "
                             + result.ReturnId + "` before retrying: "
-                            + save_exception.GetType().Name + ": " + save_exception.Message;
+                            + ex.GetType().Name + ": " + ex.Message;
                         return result;
                     }
 
@@ -442,7 +442,7 @@ namespace AtxBridge
                     // version.
                     if (!verified)
                     {
-                        result.ResultState = "saved_readback_failed";
+                        result.ResultState = ImportResult.SavedReadbackFailed;
                         result.Error = "saved, but the descriptor read-back did not confirm a new "
                             + "version; do not retry: check `AtxBridge state " + result.ReturnId
                             + "` and the return in ATX";
@@ -458,13 +458,13 @@ namespace AtxBridge
                             result.Problems.Add("after save: " + m);
                         }
                         result.Complete = false;
-                        result.ResultState = "saved_verification_failed";
+                        result.ResultState = ImportResult.SavedVerificationFailed;
                         result.Error = "saved, but the saved return does not hold " + mismatches.Count
                             + " written value(s); do not retry, check the return in ATX: "
                             + string.Join(" | ", mismatches.Take(10));
                         return result;
                     }
-                    result.ResultState = "saved_readback_ok";
+                    result.ResultState = ImportResult.SavedReadbackOk;
                     result.Ok = true;
                 }
             }
@@ -578,11 +578,11 @@ namespace AtxBridge
                 }
                 {
                     bool tolerant;
-                    string perr = ImportChecks.PayloadEtagProblem(b.PayloadEtag, st.PayloadEtag,
+                    string payloadError = ImportChecks.PayloadEtagProblem(b.PayloadEtag, st.PayloadEtag,
                         st.PayloadError, save, out tolerant);
-                    if (perr != null)
+                    if (payloadError != null)
                     {
-                        return perr;
+                        return payloadError;
                     }
                     // A tolerated payload-etag difference still counts as a compared field, which
                     // can be enough to satisfy the baseline_required rule below.
@@ -695,8 +695,7 @@ namespace AtxBridge
                     else if (ImportChecks.IsNull(kv.Value))
                     {
                         // null would store an entered blank that overrides the formula; refused.
-                        outcome.Message = "null is refused (ATX would store an entered blank that overrides the formula); " +
-                            "send {\"$clear\": true} to clear, or leave the cell out";
+                        outcome.Message = ImportChecks.NullRefused;
                     }
                     else if (ImportChecks.IsClear(kv.Value))
                     {
@@ -727,13 +726,13 @@ namespace AtxBridge
 
         private static void ReadBackRequested(IFormset formset, ImportSpec spec, ImportResult result)
         {
-            var repeat = new List<KeyValuePair<string, List<string>>>();
+            var requests = new List<KeyValuePair<string, List<string>>>();
             bool have1040 = false;
             if (spec.Readback != null)
             {
                 foreach (KeyValuePair<string, List<string>> kv in spec.Readback)
                 {
-                    repeat.Add(new KeyValuePair<string, List<string>>(kv.Key, kv.Value ?? new List<string>()));
+                    requests.Add(new KeyValuePair<string, List<string>>(kv.Key, kv.Value ?? new List<string>()));
                     // Any explicit 1040 read-back, with or without an instance, turns off the
                     // automatic default list for the 1040.
                     if (Normalize(kv.Key.Split(':')[0]) == "1040")
@@ -750,11 +749,11 @@ namespace AtxBridge
                 {
                     // The default list is inserted first, so its values come before any requested
                     // read-backs in the result.
-                    repeat.Insert(0, new KeyValuePair<string, List<string>>("_1040", Default1040Readback.ToList()));
+                    requests.Insert(0, new KeyValuePair<string, List<string>>("_1040", Default1040Readback.ToList()));
                 }
             }
 
-            foreach (KeyValuePair<string, List<string>> kv in repeat)
+            foreach (KeyValuePair<string, List<string>> kv in requests)
             {
                 string key = kv.Key;
                 int instance = 1;

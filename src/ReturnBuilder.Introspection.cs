@@ -388,12 +388,12 @@ namespace AtxBridge
         public List<RangeCellInfo> DescribeRange(string masterName, string sheetName,
                                                  string range, string returnId)
         {
-            var formNames = new List<string>();
+            var warnings = new List<string>();
             // The instance number is split off the master name before alias resolution, so "W2:2"
             // resolves "W2" and picks the second instance.
-            string mName = SplitInstance(masterName, out int wantedInstance);
+            string baseName = SplitInstance(masterName, out int wantedInstance);
             // Falls back to the name as given when it is not an alias.
-            string resolved = ResolveMasterName(mName, formNames) ?? mName;
+            string resolved = ResolveMasterName(baseName, warnings) ?? baseName;
             var formset = OpenReadOnly(returnId, resolved);
             try
             {
@@ -413,8 +413,8 @@ namespace AtxBridge
                 var end = MatrixPos.Parse(ends.Length > 1 ? ends[1] : ends[0]);
                 // Engine column and row numbers are converted to letters and 1-based rows using
                 // the engine's own origin for A1, whatever that origin is.
-                int one = MatrixPos.Parse("A1").Column;
-                int oneRow = MatrixPos.Parse("A1").Row;
+                int colBase = MatrixPos.Parse("A1").Column;
+                int rowBase = MatrixPos.Parse("A1").Row;
                 var rows = new List<RangeCellInfo>();
                 // Min and Max make a reversed range such as "C5:A1" cover the same cells as
                 // "A1:C5".
@@ -424,7 +424,7 @@ namespace AtxBridge
                         ICell cell = null;
                         // A position with no cell, or one that throws, is left out of the result.
                         try { cell = sheet.Cell(r, c); } catch { }
-                        if (cell != null) rows.Add(Describe(cell, ColLetters(c - one) + (r - oneRow + 1)));
+                        if (cell != null) rows.Add(Describe(cell, ColLetters(c - colBase) + (r - rowBase + 1)));
                     }
                 return rows;
             }
@@ -439,8 +439,8 @@ namespace AtxBridge
             try
             {
                 var rows = new List<RangeCellInfo>();
-                int one = Sfs.Core.Matrix.MatrixPos.Parse("A1").Column;
-                int oneRow = Sfs.Core.Matrix.MatrixPos.Parse("A1").Row;
+                int colBase = Sfs.Core.Matrix.MatrixPos.Parse("A1").Column;
+                int rowBase = Sfs.Core.Matrix.MatrixPos.Parse("A1").Row;
                 foreach (var form in formset.Forms)
                 {
                     if (!string.IsNullOrEmpty(masterFilter)
@@ -456,7 +456,7 @@ namespace AtxBridge
                             string entered = null;
                             try { entered = ToDisplay(cell.EnteredValue); } catch { }
                             if (string.IsNullOrEmpty(entered)) continue;
-                            var r = Describe(cell, ColLetters(cell.Col - one) + (cell.Row - oneRow + 1));
+                            var r = Describe(cell, ColLetters(cell.Col - colBase) + (cell.Row - rowBase + 1));
                             // Second and later instances are tagged, for example "W2WKST#2"; the
                             // first keeps the bare master name.
                             r.Form = form.MasterName + (form.FormKey.InstanceId > 1 ? "#" + form.FormKey.InstanceId : "");
@@ -505,7 +505,7 @@ namespace AtxBridge
             }
             // Without a return id the view is a new formset, so the values read back are the
             // form's defaults and formulas.
-            var view = _host.CreateFormset((FormsetFactoryCreateFlags)15);
+            var view = _host.CreateFormset(DescribeFormsetFlags);
             var added = view.AddForm(FormMasterId.Create(_host.TaxYear, masterToAdd), null);
             if (added == null)
             {

@@ -358,7 +358,7 @@ namespace AtxBridge {
                                 } else if (ImportChecks.IsNull(field.Value)) {
                                     // A JSON null is reported rather than written, so that no
                                     // entered blank replaces the calculated value.
-                                    cw.Message = "null is refused (ATX would store an entered blank that overrides the formula); send {\"$clear\": true} to clear, or leave the cell out";
+                                    cw.Message = ImportChecks.NullRefused;
                                 } else if (ImportChecks.IsClear(field.Value)) {
                                     // clear: the cell's override is removed, so it goes back
                                     // to blank and open for input

@@ -48,8 +48,8 @@ namespace AtxBridge
             {
                 foreach (var fspec in spec.Forms)
                 {
-                    var formKey = ResolveMasterName(fspec.Master, warnings);
-                    var f = formKey == null ? null : FindForm(pre, formKey, fspec.Instance ?? 1);
+                    var master = ResolveMasterName(fspec.Master, warnings);
+                    var f = master == null ? null : FindForm(pre, master, fspec.Instance ?? 1);
                     if (f == null)
                     {
                         var whyForm = "form '" + fspec.Master + "' instance " + (fspec.Instance ?? 1) + " is not in this return";
@@ -254,10 +254,10 @@ namespace AtxBridge
                     if (tc.EnteredValue.IsUnset || tc.EnteredValue.IsEmpty || tc.EnteredValue.IsStickyEmpty) continue;
                     // Origin may throw; 0 then falls through to the override check at the end. 1
                     // is a plain UI entry and counts as entered.
-                    ulong org = 0;
-                    try { org = tc.Value.Origin; } catch {}
-                    if (org == 1UL) { yield return true; continue; } // plain UI entry
-                    if (org == 2UL || org == 4UL) // calculated / default-calculated
+                    ulong origin = 0;
+                    try { origin = tc.Value.Origin; } catch {}
+                    if (origin == 1UL) { yield return true; continue; } // plain UI entry
+                    if (origin == 2UL || origin == 4UL) // calculated / default-calculated
                     {
                         var name = arr.ColumnNames.ElementAtOrDefault(c - 1) ?? "";
                         var formula = "";
@@ -339,18 +339,18 @@ namespace AtxBridge
                 {
                     var instance = fspec.Instance ?? 1;
                     // Masters that do not resolve in this build are noted but not fatal.
-                    var key = ResolveMasterName(fspec.Master, result.Warnings);
-                    if (key == null) continue;
+                    var master = ResolveMasterName(fspec.Master, result.Warnings);
+                    if (master == null) continue;
                     IForm form;
                     try
                     {
-                        var masterId = FormMasterId.Create(_host.TaxYear, key);
+                        var masterId = FormMasterId.Create(_host.TaxYear, master);
                         // Instance 1 passes null so the host picks the default instance. Higher
                         // numbers are asked for explicitly.
                         form = formset.AddForm(masterId, null, instance == 1 ? (int?)null : instance);
                     }
-                    catch (Exception e) { result.Warnings.Add("AddForm '" + key + "' failed: " + e.GetType().Name + ": " + e.Message); continue; }
-                    if (form == null) { result.Warnings.Add("AddForm '" + key + "' returned null (form not added)."); continue; }
+                    catch (Exception e) { result.Warnings.Add("AddForm '" + master + "' failed: " + e.GetType().Name + ": " + e.Message); continue; }
+                    if (form == null) { result.Warnings.Add("AddForm '" + master + "' returned null (form not added)."); continue; }
                     // Cells are set HERE, inside the batch and before any table work.
                     WriteCells(form, fspec, result);
                     filled.Add(Tuple.Create(fspec, form));
@@ -395,14 +395,13 @@ namespace AtxBridge
             // Surface table outcomes so a field report shows the row state, not just "ok".
             CountTableRows(filled, result);
             ImportChecks.CollectProblems(result);
-            string suggested;
-            if (!string.IsNullOrWhiteSpace(spec.Name)) suggested = spec.Name;
+            string name;
+            if (!string.IsNullOrWhiteSpace(spec.Name)) name = spec.Name;
             else
             {
-                suggested = SuggestName(formset);
-                if (suggested == null) suggested = "Imported return";
+                name = SuggestName(formset);
+                if (name == null) name = "Imported return";
             }
-            var name = suggested;
             formset.Metadata[StandardMetadataTypes.Name] = (Variant)name;
             // The return type comes from the spec, or else the first form's master.
             formset.Metadata[ReturnHeaderMetadata.Type] = (Variant)(spec.Type ?? spec.Forms[0].Master);
