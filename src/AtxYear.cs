@@ -26,7 +26,7 @@ namespace AtxBridge
         }
 
         // The tax year this bridge build was cut and screened for. Not overridable.
-        public static AtxYear Compiled { get { return new AtxYear(2022); } }
+        public static AtxYear Compiled { get { return new AtxYear(Features.CompiledTaxYear); } }
 
         /// <summary>
         /// Always two digits: 2022 gives "22", and a year like 2105 cannot occur because the

@@ -510,7 +510,7 @@ namespace AtxBridge
                             ICellDataArray arr = ResolveArray(entry.Item2, candidate, out resolved, new List<string>());
                             if (arr != null)
                             {
-                                result.TableRows[entry.Item2.FormKey + ":" + resolved] = ((IHasRowsAndColumns)arr).NumRows;
+                                result.TableRows[entry.Item2.FormKey + ":" + resolved] = arr.NumRows;
                             }
                         }
                         catch

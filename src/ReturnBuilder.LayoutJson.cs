@@ -300,7 +300,7 @@ namespace AtxBridge
         static JObject Rect(double l, double t, double w, double h) { return new JObject { { "x", R(l) }, { "y", R(t) }, { "w", R(w) }, { "h", R(h) } }; }
         static JObject Rect(RectDimension r) { return r == null || !r.Left.Valid || !r.Top.Valid ? null : Rect(In(r.Left), In(r.Top), In(r.Width), In(r.Height)); }
         static JObject Pt(PointDimension p) { return p == null || !p.X.Valid || !p.Y.Valid ? null : new JObject { { "x", R(In(p.X)) }, { "y", R(In(p.Y)) } }; }
-        static string A1(MatrixPos p, int colBase, int rowBase) { return ColLetters((p.Column - colBase)) + (p.Row - rowBase + 1).ToString(); }
+        static string A1(MatrixPos p, int colBase, int rowBase) { return ColLetters(p.Column - colBase) + (p.Row - rowBase + 1); }
         static string Mime(byte[] b)
         {
             if (b == null || b.Length < 4) return null;

@@ -116,7 +116,7 @@ namespace AtxBridge
                     d["resolvedByFormset"] = calc.ResolvedByFormset;
                     d["unresolved"] = calc.Unresolved;
                     d["pageInches"] = new JArray(R(In(w)), R(In(h)));
-                    d["warnings"] = new JArray((object)warns);
+                    d["warnings"] = new JArray(warns);
                     diag = d;
                     if (sections != null) diag["sections"] = sections;
                     // redactFmt is non-null whenever redact is true. The count adds cells changed
