@@ -21,12 +21,12 @@ namespace AtxBridge
             IFormset formset = OpenReadOnly(returnId, masterFull);
             try
             {
-                IForm theForm = PickForm(formset, masterFull, instance);
-                if (theForm == null)
+                IForm form = PickForm(formset, masterFull, instance);
+                if (form == null)
                     throw new InvalidOperationException("form '" + masterFull
                         + (instance > 1 ? ":" + instance : "") + "' not in formset");
 
-                IStoredFormMaster formMaster = GetStoredMaster(masterFull, theForm.MasterId);
+                IStoredFormMaster formMaster = GetStoredMaster(masterFull, form.MasterId);
                 if (formMaster == null)
                     throw new InvalidOperationException("form master '" + masterFull + "' not found");
 
@@ -42,7 +42,7 @@ namespace AtxBridge
                 // The record is written and the formset recalculated before any layout is built,
                 // so the layout reads the recalculated values.
                 if (record > 0)
-                    SelectRecord(formset, theForm, sp.Name, record, warns);
+                    SelectRecord(formset, form, sp.Name, record, warns);
 
                 Sfs.Core.Layout.Dimension w = sp.Width;
                 Sfs.Core.Layout.Dimension h = sp.Height;
@@ -51,7 +51,7 @@ namespace AtxBridge
                 if (!w.Valid || w.FullPrecision <= 0 || !h.Valid || h.FullPrecision <= 0)
                     GridExtent(sp, out w, out h);
 
-                var sheetEntity = System.Linq.Enumerable.FirstOrDefault(theForm.Sheets,
+                var sheetEntity = System.Linq.Enumerable.FirstOrDefault(form.Sheets,
                     x => string.Equals(x.Name, sp.Name, StringComparison.OrdinalIgnoreCase));
 
                 Sfs.Runtime.Calculation.Formatting.IValueFormattingServices fmt;
@@ -65,7 +65,7 @@ namespace AtxBridge
                 if (redactFmt != null) fmt = redactFmt;
 
                 var cursorProvider = new Sfs.Runtime.Presentation.Layout.SheetSectionCursorProvider();
-                var calc = new BoundCalcAdaptor(new Sfs.Runtime.UI.ViewModel.Sheet.FormLevelCalcModelAdaptor(theForm), theForm, sheetEntity);
+                var calc = new BoundCalcAdaptor(new Sfs.Runtime.UI.ViewModel.Sheet.FormLevelCalcModelAdaptor(form), form, sheetEntity);
 
                 try
                 {
